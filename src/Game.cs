@@ -30,6 +30,11 @@ namespace Fractal
 
         public Thread[] threads;
         /// <summary>
+        /// One wake-up signal per worker: each worker waits on its own between passes, and Update
+        /// and OnExiting set it.
+        /// </summary>
+        public AutoResetEvent[] wakeUp;
+        /// <summary>
         /// threadsRunning counts workers still busy in the current pass, and threadProgress counts
         /// finished row passes. Workers change both with Interlocked.
         /// </summary>
@@ -79,11 +84,11 @@ namespace Fractal
 
         protected override void OnExiting(Object sender, EventArgs args)
         {
-            // running is cleared first so each resumed thread sees false and returns from Run.
+            // running is cleared first so each woken thread sees false and returns from Run.
             running = false;
             for (int i = 0; i < Config.threadCount; i++)
             {
-                threads[i].Resume();
+                wakeUp[i].Set();
             }
             base.OnExiting(sender, args);
         }
@@ -122,8 +127,10 @@ namespace Fractal
 
             Console.WriteLine("Initializing threads");
             threads = new Thread[Config.threadCount];
+            wakeUp = new AutoResetEvent[Config.threadCount];
             for (i = 0; i < Config.threadCount; i++)
             {
+                wakeUp[i] = new AutoResetEvent(false);
                 MathThread mathThread = new MathThread(this, i);
                 threads[i] = new Thread(mathThread.Run);
                 threads[i].Start();
@@ -193,15 +200,15 @@ namespace Fractal
             {
                 DateTime startTime = DateTime.Now;
                 threadProgress = 0;
-                // Starting at 1 keeps the count above zero while workers are still being resumed.
+                // Starting at 1 keeps the count above zero while workers are still being woken.
                 // The extra 1 is removed after the loop.
                 threadsRunning = 1;
                 for (int i = 0; i < Config.threadCount; i++)
                 {
-                    threadsRunning++;
-                    threads[i].Resume();
+                    Interlocked.Increment(ref threadsRunning);
+                    wakeUp[i].Set();
                 }
-                threadsRunning--;
+                Interlocked.Decrement(ref threadsRunning);
                 // Same per-pixel scale as MathThread, used to print the centre C.
                 double width = 4.0 / (double)WIDTH;
                 do

@@ -49,10 +49,10 @@ namespace Fractal
             Console.WriteLine("Thread #" + id + " started");
             while (game.running)
             {
-                //sleep until Update() calls Resume()
-                game.threads[id].Suspend();
+                //sleep until Update() sets this worker's wake-up signal
+                game.wakeUp[id].WaitOne();
                 // This is checked again after waking, because OnExiting clears running and then
-                // resumes the thread so it can leave Run without rendering.
+                // wakes the thread so it can leave Run without rendering.
                 if (game.running)
                 {
 
