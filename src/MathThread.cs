@@ -74,8 +74,9 @@ namespace Fractal
                                 // The imaginary part uses the same scale, so pixels stay square.
                                 iReal = ((double)col - WIDTH / 2.0 + game.camOffsetX) * MathThread.d4width * game.camZoom;
                                 iImg = ((double)row - HEIGHT / 2.0 + game.camOffsetY) * MathThread.d4width * game.camZoom;
-                                // The cached squares serve both the escape test and the next step.
-                                double zReal = 0.0, zImg = 0.0, zReal2 = 0, zImg2 = 0;
+                                // Starts from Z. The cached squares serve both the escape test and the
+                                // next step.
+                                double zReal = Config.Z_re, zImg = Config.Z_im, zReal2 = zReal * zReal, zImg2 = zImg * zImg;
                                 int j = 0;
                                 // Stops when |z|² reaches 4 or the limit is hit. j ends as the
                                 // number of steps done.
@@ -137,7 +138,7 @@ namespace Fractal
                                 // can no longer tell neighbouring pixels apart.
                                 iReal = ((Quad)(col - WIDTH / 2.0) + game.q_camOffsetX) * MathThread.q_d4width * game.q_camZoom;
                                 iImg = ((Quad)(row - HEIGHT / 2.0) + game.q_camOffsetY) * MathThread.q_d4width * game.q_camZoom;
-                                Quad zReal = 0, zImg = 0, zReal2 = 0, zImg2 = 0;
+                                Quad zReal = (Quad)Config.Z_re, zImg = (Quad)Config.Z_im, zReal2 = zReal * zReal, zImg2 = zImg * zImg;
                                 int j = 0;
                                 // Same recurrence and order as the double path above.
                                 for (; (zReal2 + zImg2 < (Quad)4.0d) && (j < iterations); j++)

@@ -189,6 +189,22 @@ namespace Fractal.Tests
         }
 
         [Fact]
+        public void StartValue_HomeEndPageUpPageDownStepZAndEveryPointStartsFromIt()
+        {
+            Start();
+            Color[,] first = Copy();
+            Press(1, Keys.Home);
+            Assert.Equal(0.01, Config.Z_re);
+            Assert.NotEqual(first, game.grid);
+            Press(1, Keys.End);
+            Assert.Equal(0, Config.Z_re);
+            Assert.Equal(first, game.grid);
+            Press(1, Keys.PageDown);
+            Assert.Equal(-0.01, Config.Z_im);
+            Assert.NotEqual(first, game.grid);
+        }
+
+        [Fact]
         public void Screenshot_F12SavesTheWindowsPictureOncePerPress()
         {
             Start();
