@@ -27,8 +27,8 @@ namespace Fractal
         public static double camZoomSpeed = 1.1;
 
         /// <summary>
-        /// Z_d is both the step that the Home/End/PageUp/PageDown keys add to Z_re and Z_im and the
-        /// threshold below which those values snap to zero.
+        /// Z_d is the step that the Home/End/PageUp/PageDown keys add to Z_re and Z_im, and half of
+        /// it is the threshold below which those values snap to zero.
         /// </summary>
         public static double Z_re = 0, Z_im = 0, Z_d = 0.01;
 

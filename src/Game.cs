@@ -351,7 +351,7 @@ namespace Fractal
                 Config.Z_re += Config.Z_d;
                 // Snaps to 0 when crossing zero, so repeated double steps don't leave a tiny
                 // residue.
-                if (Math.Abs(Config.Z_re) < Config.Z_d)
+                if (Math.Abs(Config.Z_re) < Config.Z_d / 2)
                 {
                     Config.Z_re = 0;
                 }
@@ -360,7 +360,7 @@ namespace Fractal
             {
                 resetZoom();
                 Config.Z_re -= Config.Z_d;
-                if (Math.Abs(Config.Z_re) < Config.Z_d)
+                if (Math.Abs(Config.Z_re) < Config.Z_d / 2)
                 {
                     Config.Z_re = 0;
                 }
@@ -370,7 +370,7 @@ namespace Fractal
             {
                 resetZoom();
                 Config.Z_im += Config.Z_d;
-                if (Math.Abs(Config.Z_im) < Config.Z_d)
+                if (Math.Abs(Config.Z_im) < Config.Z_d / 2)
                 {
                     Config.Z_im = 0;
                 }
@@ -379,7 +379,7 @@ namespace Fractal
             {
                 resetZoom();
                 Config.Z_im -= Config.Z_d;
-                if (Math.Abs(Config.Z_im) < Config.Z_d)
+                if (Math.Abs(Config.Z_im) < Config.Z_d / 2)
                 {
                     Config.Z_im = 0;
                 }

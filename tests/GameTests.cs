@@ -202,6 +202,10 @@ namespace Fractal.Tests
             Press(1, Keys.PageDown);
             Assert.Equal(-0.01, Config.Z_im);
             Assert.NotEqual(first, game.grid);
+            // Steps back from 0.03 leave 0.00999…, which is one step and not a residue to snap.
+            Press(3, Keys.Home);
+            Press(2, Keys.End);
+            Assert.Equal(0.01, Config.Z_re, 12);
         }
 
         [Fact]
