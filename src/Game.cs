@@ -218,7 +218,7 @@ namespace Fractal
                         Console.Clear();
                     }
                     // Progress over HEIGHT/res row passes: with res 8 and HEIGHT 900, that is 112.
-                    Console.WriteLine("Fractal by Jane Doe, version " + Config.APPVERSION + "\n" +
+                    Console.WriteLine(Config.STATICTEXT +
                         "\nRes: 1/" + res + ": " + 100 * threadProgress / (HEIGHT / res) + "%" +
                         "\nZ_re=" + Config.Z_re + ", Z_im=" + Config.Z_im + 
                         "\nC_re=" + ((double)camOffsetX * width * camZoom) + ", C_im=" + ((double)camOffsetY * width * camZoom) +
