@@ -146,31 +146,31 @@ namespace Fractal
             //white to yellow
             for (i = 0; i < 768; i++)
             {
-                palette[paletteCounter] = new Color((float)1, (float)1, (float)(1.0 - ((float)i / ((float)768))));
+                palette[paletteCounter] = new Color(1f, 1f, 1f - i / 768f);
                 paletteCounter++;
             }
             //yellow to red
             for (i = 0; i < 512; i++)
             {
-                palette[paletteCounter] = new Color((float)1, (float)(1.0 - ((float)i / (float)512)), (float)0);
+                palette[paletteCounter] = new Color(1f, 1f - i / 512f, 0f);
                 paletteCounter++;
             }
             //red to magenta
             for (i = 0; i < 256; i++)
             {
-                palette[paletteCounter] = new Color((float)1, (float)0, (float)(((float)i / (float)256)));
+                palette[paletteCounter] = new Color(1f, 0f, i / 256f);
                 paletteCounter++;
             }
             //magenta to cyan
             for (i = 0; i < 256; i++)
             {
-                palette[paletteCounter] = new Color((float)(1.0 - ((float)i / (float)256)), (float)(((float)i / (float)256)), (float)1);
+                palette[paletteCounter] = new Color(1f - i / 256f, i / 256f, 1f);
                 paletteCounter++;
             }
             //cyan to black
             for (i = 0; i < 256; i++)
             {
-                palette[paletteCounter] = new Color((float)0, (float)(1.0 - ((float)i / (float)256)), (float)(1.0 - ((float)i / (float)256)));
+                palette[paletteCounter] = new Color(0f, 1f - i / 256f, 1f - i / 256f);
                 paletteCounter++;
             }
 
@@ -210,7 +210,7 @@ namespace Fractal
                 }
                 Interlocked.Decrement(ref threadsRunning);
                 // Same per-pixel scale as MathThread, used to print the centre C.
-                double width = 4.0 / (double)WIDTH;
+                double width = 4.0 / WIDTH;
                 do
                 {
                     if (!Config.DEBUG)
@@ -221,7 +221,7 @@ namespace Fractal
                     Console.WriteLine(Config.STATICTEXT +
                         "\nRes: 1/" + res + ": " + 100 * threadProgress / (HEIGHT / res) + "%" +
                         "\nZ_re=" + Config.Z_re + ", Z_im=" + Config.Z_im + 
-                        "\nC_re=" + ((double)camOffsetX * width * camZoom) + ", C_im=" + ((double)camOffsetY * width * camZoom) +
+                        "\nC_re=" + (camOffsetX * width * camZoom) + ", C_im=" + (camOffsetY * width * camZoom) +
                         "\nIterations=" + Config.maxIterations + 
                         "\nZoom=" + camZoom + 
                         "\nPrecision: " + precision + " bits");

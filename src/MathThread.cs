@@ -24,9 +24,9 @@ namespace Fractal
         /// 1600 gives 0.0025 per pixel.
         /// </summary>
         private static double
-            d4width = 4.0 / (double)WIDTH;
+            d4width = 4.0 / WIDTH;
         private static Quad
-            q_d4width = (Quad)(4.0 / (double)WIDTH);
+            q_d4width = (Quad)(4.0 / WIDTH);
 
         private Game game;
         private int id;
@@ -72,8 +72,8 @@ namespace Fractal
                                 // Pixel to complex coordinate, with offsets in pixels: col 1600,
                                 // WIDTH 1600, offset 0 and zoom 1 give (1600-800)*0.0025 = 2.0.
                                 // The imaginary part uses the same scale, so pixels stay square.
-                                iReal = ((double)col - WIDTH / 2.0 + game.camOffsetX) * MathThread.d4width * game.camZoom;
-                                iImg = ((double)row - HEIGHT / 2.0 + game.camOffsetY) * MathThread.d4width * game.camZoom;
+                                iReal = (col - WIDTH / 2.0 + game.camOffsetX) * MathThread.d4width * game.camZoom;
+                                iImg = (row - HEIGHT / 2.0 + game.camOffsetY) * MathThread.d4width * game.camZoom;
                                 // Starts from Z. The cached squares serve both the escape test and the
                                 // next step.
                                 double zReal = Config.Z_re, zImg = Config.Z_im, zReal2 = zReal * zReal, zImg2 = zImg * zImg;
