@@ -254,8 +254,7 @@ namespace Fractal
             {
                 for (int y = 0; y < HEIGHT; y++)
                 {
-                    Color color = grid[x, y];
-                    spriteBatch.Draw(textureWhitePixel, new Rectangle(x, y, 1, 1), color);
+                    spriteBatch.Draw(textureWhitePixel, new Rectangle(x, y, 1, 1), grid[x, y]);
                 }
             }
             spriteBatch.End();
