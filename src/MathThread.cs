@@ -39,8 +39,8 @@ namespace Fractal
             // Integer split of rows: with HEIGHT 900 and 32 threads, thread 0 gets 0-28 and thread
             // 1 gets 28-56. Each rowEnd equals the next rowStart, and the last band ends at
             // HEIGHT.
-            rowStart = id * MathThread.HEIGHT / threadCount;
-            rowEnd = (id + 1) * MathThread.HEIGHT / threadCount;
+            rowStart = id * HEIGHT / threadCount;
+            rowEnd = (id + 1) * HEIGHT / threadCount;
             Console.WriteLine("Thread #" + id + ": " + rowStart + "-" + rowEnd);
         }
 
@@ -72,8 +72,8 @@ namespace Fractal
                                 // Pixel to complex coordinate, with offsets in pixels: col 1600,
                                 // WIDTH 1600, offset 0 and zoom 1 give (1600-800)*0.0025 = 2.0.
                                 // The imaginary part uses the same scale, so pixels stay square.
-                                iReal = (col - WIDTH / 2.0 + game.camOffsetX) * MathThread.d4width * game.camZoom;
-                                iImg = (row - HEIGHT / 2.0 + game.camOffsetY) * MathThread.d4width * game.camZoom;
+                                iReal = (col - WIDTH / 2.0 + game.camOffsetX) * d4width * game.camZoom;
+                                iImg = (row - HEIGHT / 2.0 + game.camOffsetY) * d4width * game.camZoom;
                                 // Starts from Z. The cached squares serve both the escape test and the
                                 // next step.
                                 double zReal = Config.Z_re, zImg = Config.Z_im, zReal2 = zReal * zReal, zImg2 = zImg * zImg;
@@ -136,8 +136,8 @@ namespace Fractal
                                 Quad iImg, iReal;
                                 // Same mapping in Quad precision, used at zoom levels where double
                                 // can no longer tell neighbouring pixels apart.
-                                iReal = ((Quad)(col - WIDTH / 2.0) + game.q_camOffsetX) * MathThread.q_d4width * game.q_camZoom;
-                                iImg = ((Quad)(row - HEIGHT / 2.0) + game.q_camOffsetY) * MathThread.q_d4width * game.q_camZoom;
+                                iReal = ((Quad)(col - WIDTH / 2.0) + game.q_camOffsetX) * q_d4width * game.q_camZoom;
+                                iImg = ((Quad)(row - HEIGHT / 2.0) + game.q_camOffsetY) * q_d4width * game.q_camZoom;
                                 Quad zReal = (Quad)Config.Z_re, zImg = (Quad)Config.Z_im, zReal2 = zReal * zReal, zImg2 = zImg * zImg;
                                 int j = 0;
                                 // Same recurrence and order as the double path above.
