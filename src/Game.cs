@@ -270,7 +270,7 @@ namespace Fractal
             // 100.
             if (state.IsKeyDown(Keys.Add))
             {
-                resetZoom();
+                restartRender();
                 camZoom /= Config.camZoomSpeed;
                 q_camZoom /= (Quad)Config.camZoomSpeed;
                 // Below a zoom of 1e-13, double's roughly 16 digits can't separate adjacent
@@ -287,7 +287,7 @@ namespace Fractal
             }
             if (state.IsKeyDown(Keys.Subtract))
             {
-                resetZoom();
+                restartRender();
                 camZoom *= Config.camZoomSpeed;
                 q_camZoom *= (Quad)Config.camZoomSpeed;
                 q_camOffsetX /= (Quad)Config.camZoomSpeed;
@@ -304,7 +304,7 @@ namespace Fractal
 
             if (state.IsKeyDown(Keys.Up))
             {
-                resetZoom();
+                restartRender();
                 // The step is in pixels (1600 × 0.02 = 32), so one press moves the same screen
                 // distance at any zoom.
                 camOffsetY -= WIDTH * Config.camMoveSpeed;
@@ -312,31 +312,31 @@ namespace Fractal
             }
             if (state.IsKeyDown(Keys.Down))
             {
-                resetZoom();
+                restartRender();
                 camOffsetY += WIDTH * Config.camMoveSpeed;
                 q_camOffsetY += (Quad)(WIDTH * Config.camMoveSpeed);
             }
             if (state.IsKeyDown(Keys.Left))
             {
-                resetZoom();
+                restartRender();
                 camOffsetX -= WIDTH * Config.camMoveSpeed;
                 q_camOffsetX -= (Quad)(WIDTH * Config.camMoveSpeed);
             }
             if (state.IsKeyDown(Keys.Right))
             {
-                resetZoom();
+                restartRender();
                 camOffsetX += WIDTH * Config.camMoveSpeed;
                 q_camOffsetX += (Quad)(WIDTH * Config.camMoveSpeed);
             }
 
             if (state.IsKeyDown(Keys.Multiply))
             {
-                resetZoom();
+                restartRender();
                 Config.maxIterations++;
             }
             if (state.IsKeyDown(Keys.Divide))
             {
-                resetZoom();
+                restartRender();
                 // Kept at least 1 so the color formula never divides by zero.
                 if (Config.maxIterations > 1)
                 {
@@ -346,7 +346,7 @@ namespace Fractal
 
             if (state.IsKeyDown(Keys.Home))
             {
-                resetZoom();
+                restartRender();
                 Config.Z_re += Config.Z_d;
                 // Snaps to 0 when crossing zero, so repeated double steps don't leave a tiny
                 // residue.
@@ -357,7 +357,7 @@ namespace Fractal
             }
             if (state.IsKeyDown(Keys.End))
             {
-                resetZoom();
+                restartRender();
                 Config.Z_re -= Config.Z_d;
                 if (Math.Abs(Config.Z_re) < Config.Z_d / 2)
                 {
@@ -367,7 +367,7 @@ namespace Fractal
 
             if (state.IsKeyDown(Keys.PageUp))
             {
-                resetZoom();
+                restartRender();
                 Config.Z_im += Config.Z_d;
                 if (Math.Abs(Config.Z_im) < Config.Z_d / 2)
                 {
@@ -376,7 +376,7 @@ namespace Fractal
             }
             if (state.IsKeyDown(Keys.PageDown))
             {
-                resetZoom();
+                restartRender();
                 Config.Z_im -= Config.Z_d;
                 if (Math.Abs(Config.Z_im) < Config.Z_d / 2)
                 {
@@ -396,7 +396,7 @@ namespace Fractal
         /// <summary>
         /// Any view change restarts rendering from the coarsest resolution.
         /// </summary>
-        public void resetZoom()
+        public void restartRender()
         {
             update = true;
             res = Config.initResolution;
